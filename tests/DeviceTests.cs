@@ -71,7 +71,7 @@ namespace DragonLinkFirmwareUpdate.Tests
                 var file = StartAndFirmwareTests.Firmware(".MicroRx", 1024);
                 StartAndFirmwareTests.Select(form, file);
 
-                Forms.Click(form, "uploadFirmwareBtn_Click");
+                Forms.Raise(form, "uploadFirmwareBtn_Click");
 
                 Assert.EndsWith("Transfer accepted\n\nSuccessfull update\nReceiver restarted\n\n", Forms.Get<RichTextBox>(form, "SerialOutBox").Text);
                 Assert.Equal("Transfered: 1024 / 1024", Forms.Get<Label>(form, "lblRestarted").Text);
@@ -104,7 +104,7 @@ namespace DragonLinkFirmwareUpdate.Tests
                 port.Open();
                 answering.Start();
 
-                Forms.Click(form, "uploadFirmwareBtn_Click");
+                Forms.Raise(form, "uploadFirmwareBtn_Click");
 
                 Assert.True(answering.Join(5000));
                 Assert.Equal(frames[2], frames[3]);
@@ -125,7 +125,7 @@ namespace DragonLinkFirmwareUpdate.Tests
             Forms.Set(form, "autoSearchForCom", 1);
             for (int tick = 0; tick < 100 && Forms.Get<int>(form, "autoSearchForCom") == 1; tick++)
             {
-                Forms.Call(form, "timer1_Tick", form, EventArgs.Empty);
+                Forms.Raise(form, "timer1_Tick");
                 Thread.Sleep(20);
             }
         }
@@ -149,6 +149,7 @@ namespace DragonLinkFirmwareUpdate.Tests
             {
                 process.StandardInput.Close();
                 process.WaitForExit(5000);
+                File.Delete(Received);
             }
         }
     }

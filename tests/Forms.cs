@@ -20,7 +20,7 @@ namespace DragonLinkFirmwareUpdate.Tests
         public static void Call(object target, string name, params object[] args) =>
             (target as Type ?? target.GetType()).GetMethod(name, Private).Invoke(target is Type ? null : target, args);
 
-        public static void Click(Form1 form, string handler) => Call(form, handler, form, EventArgs.Empty);
+        public static void Raise(Form1 form, string handler) => Call(form, handler, form, EventArgs.Empty);
 
         /// <summary>A new Form1 whose timer1 is stopped, so that no scan starts behind the test's back.</summary>
         public static Form1 NewForm()

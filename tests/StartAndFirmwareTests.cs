@@ -49,7 +49,7 @@ namespace DragonLinkFirmwareUpdate.Tests
                 // Mono's MessageBox form keeps its text in msgbox_text.
                 Forms.Answer(form, shown => { message = Forms.Get<string>(shown, "msgbox_text"); shown.Close(); });
 
-                Forms.Click(form, "uploadFirmwareBtn_Click");
+                Forms.Raise(form, "uploadFirmwareBtn_Click");
 
                 Assert.StartsWith("Please make sure hardware is connected", message);
                 Assert.Equal(before, output.Text);
@@ -65,7 +65,7 @@ namespace DragonLinkFirmwareUpdate.Tests
                 Forms.Find<ComboBox>(dialog, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
                 Forms.Find<Button>(dialog, b => b.Text == "Open").PerformClick();
             });
-            Forms.Click(form, "btnFindFirmware_Click");
+            Forms.Raise(form, "btnFindFirmware_Click");
         }
 
         internal static string Firmware(string extension, int size)
