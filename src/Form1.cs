@@ -504,7 +504,8 @@ namespace DragonLinkFirmwareUpdate
             }
 
             // Block n carries firmwareStore[n] to firmwareStore[n + 15], and n advances only after
-            // the device answers USB_CRC_OK.
+            // the device answers USB_CRC_OK. When the size is not a multiple of 16, the last block is
+            // filled up with 0xFF after the end of the file.
             for (int n = 0; n < firmwareStore.Length; n = n + 16)
             {
                 ack = false;
@@ -517,7 +518,7 @@ namespace DragonLinkFirmwareUpdate
                     byteArray[18] = 0xFF;
                     for (index = 2; index < 18; index++)
                     {
-                        byteArray[index] = firmwareStore[n + (index - 2)];
+                        byteArray[index] = (n + (index - 2) < firmwareStore.Length) ? firmwareStore[n + (index - 2)] : (byte)0xFF;
                         byteArray[18] = (byte)(byteArray[18] ^ byteArray[index]); // We expect CRC to be all ones at receiver
                     }
                     serialPort1.Write(byteArray, 0, 19); //send 19 bytes
@@ -573,10 +574,10 @@ namespace DragonLinkFirmwareUpdate
                     }
 
                     // The percentage uses n, the start of the current block, while the label shows
-                    // n + 16. For example, n = 128000 of 256000 gives 50. The check lets the bar
-                    // value only increase.
+                    // n + 16, at most the file's size. For example, n = 128000 of 256000 gives 50.
+                    // The check lets the bar value only increase.
                     int tempInt = Convert.ToInt32((((double)n / (double)firmwareStore.Length) * 100));
-                    lblRestarted.Text = "Transfered: " + Convert.ToString(n + 16) + " / " + Convert.ToString(firmwareStore.Length);
+                    lblRestarted.Text = "Transfered: " + Convert.ToString(Math.Min(n + 16, firmwareStore.Length)) + " / " + Convert.ToString(firmwareStore.Length);
                     if (progressBar.Value < tempInt)
                     {
                         progressBar.Value = tempInt;

@@ -60,21 +60,23 @@ namespace DragonLinkFirmwareUpdate.Tests
             }
         }
 
-        [Fact]
-        public void UploadSendsTheFileToTheDeviceAndClosesThePort()
+        [Theory]
+        [InlineData(1024)]
+        [InlineData(1000)] // its last block is not full
+        public void UploadSendsTheFileToTheDeviceAndClosesThePort(int size)
         {
             using (var device = new StandIn(50))
             using (var form = Forms.NewForm())
             {
                 form.Show();
                 Scan(form, device.Link);
-                var file = StartAndFirmwareTests.Firmware(".MicroRx", 1024);
+                var file = StartAndFirmwareTests.Firmware(".MicroRx", size);
                 StartAndFirmwareTests.Select(form, file);
 
                 Forms.Raise(form, "uploadFirmwareBtn_Click");
 
                 Assert.EndsWith("Transfer accepted\n\nSuccessfull update\nReceiver restarted\n\n", Forms.Get<RichTextBox>(form, "SerialOutBox").Text);
-                Assert.Equal("Transfered: 1024 / 1024", Forms.Get<Label>(form, "lblRestarted").Text);
+                Assert.Equal($"Transfered: {size} / {size}", Forms.Get<Label>(form, "lblRestarted").Text);
                 Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(device.Received));
                 Assert.False(Forms.Get<SerialPort>(form, "serialPort1").IsOpen);
             }
