@@ -54,6 +54,7 @@ namespace DragonLinkFirmwareUpdate
             // serialPort1
             // 
             this.serialPort1.BaudRate = 115200;
+            this.serialPort1.ReadTimeout = 10000;
             // 
             // timer1
             // 

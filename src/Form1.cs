@@ -97,6 +97,24 @@ namespace DragonLinkFirmwareUpdate
         }
 
         /// <summary>
+        /// Waits until a reply of <paramref name="length"/> bytes is buffered, as a reply can arrive
+        /// in pieces. Once serialPort1.ReadTimeout has passed, the bytes buffered by then are the
+        /// reply; with none, the hardware is not answering and a TimeoutException ends the upload.
+        /// </summary>
+        private void waitForReply(int length)
+        {
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            while (serialPort1.BytesToRead < length)
+            {
+                if (waited.ElapsedMilliseconds > serialPort1.ReadTimeout)
+                {
+                    if (serialPort1.BytesToRead > 0) { return; }
+                    throw new TimeoutException();
+                }
+            }
+        }
+
+        /// <summary>
         /// A frame is valid when byte 1 is the bitwise complement of byte 0, e.g. 0x90 pairs with
         /// 0x6F. Only these two bytes are checked; the payload is not covered.
         /// </summary>
@@ -324,7 +342,7 @@ namespace DragonLinkFirmwareUpdate
 
         /// <summary>
         /// Runs the whole upload synchronously: handshake, size announcement, 16-byte blocks, then
-        /// reboot. Each step sends a frame and blocks until at least one reply byte is buffered. In
+        /// reboot. Each step sends a frame and blocks until its reply is buffered (waitForReply). In
         /// the first three steps any reply other than the expected one resends the same frame.
         /// </summary>
         private void uploadFirmware()
@@ -353,7 +371,7 @@ namespace DragonLinkFirmwareUpdate
                 serialPort1.Write(byteArray, 0, 2);
                 
                 this.bufferClear();
-                while (serialPort1.BytesToRead < 1);  
+                this.waitForReply(3); // 0x90, 0x6F and the hardware ID
 
                 //Read data from hardware
                 this.readSerialString();
@@ -453,7 +471,7 @@ namespace DragonLinkFirmwareUpdate
 
 
                 this.bufferClear();
-                while (serialPort1.BytesToRead < 1);
+                this.waitForReply(2);
 
                 //Read hardware
                 this.readSerialString();
@@ -524,7 +542,7 @@ namespace DragonLinkFirmwareUpdate
                     serialPort1.Write(byteArray, 0, 19); //send 19 bytes
 
                     this.bufferClear();
-                    while (serialPort1.BytesToRead < 1);
+                    this.waitForReply(2);
 
 
                     //Read data from RX
@@ -592,7 +610,7 @@ namespace DragonLinkFirmwareUpdate
             serialPort1.Write(byteArray, 0, 2); //2 bytes
 
             this.bufferClear();
-            while (serialPort1.BytesToRead < 1);
+            this.waitForReply(2);
                       
                 //Read data from RX
                 this.readSerialString();
@@ -630,13 +648,22 @@ namespace DragonLinkFirmwareUpdate
 
         /// <summary>
         /// Requires an open port and a loaded file. uploadFirmware then runs on the UI thread until
-        /// it returns.
+        /// it returns, or until the hardware stops answering.
         /// </summary>
         private void uploadFirmwareBtn_Click(object sender, EventArgs e)
         {
             if (serialPort1.IsOpen && firmwareFileLoaded == 1)
                 {
-                 this.uploadFirmware();
+                 try { this.uploadFirmware(); }
+                 catch (Exception ex) when (ex is TimeoutException || ex is System.IO.IOException)
+                 {
+                    // The hardware stopped answering or was unplugged: closing the port lets timer1
+                    // search for it again.
+                    try { serialPort1.Close(); }
+                    catch { }
+                    SerialOutBox.Text += "No answer from the hardware, please restart the update\n";
+                    MessageBox.Show("No answer from the hardware,\nplease restart the update");
+                 }
                  this.uploadNewFirmwareFlag = 1;
             }else
             {

@@ -83,37 +83,58 @@ namespace DragonLinkFirmwareUpdate.Tests
         }
 
         [Fact]
-        public void BlockAnsweredWithCrcErrorIsSentAgain()
+        public void BlockAnsweredWithCrcErrorIsSentAgainAndAReplyInPiecesIsReadWhole()
+        {
+            var frames = new List<byte[]>();
+            var (output, message) = UploadToPeer(peer =>
+            {
+                frames.Add(peer.Read(2)); peer.Write(0x90); Thread.Sleep(100); peer.Write(0x6F, 50);
+                frames.Add(peer.Read(7)); peer.Write(0x91, 0x6E);
+                frames.Add(peer.Read(19)); peer.Write(0x22, 0xDD);
+                frames.Add(peer.Read(19)); peer.Write(0x21, 0xDE);
+                frames.Add(peer.Read(19)); peer.Write(0x21, 0xDE);
+                frames.Add(peer.Read(2)); peer.Write(0x91, 0x6E);
+            });
+            Assert.Null(message);
+            Assert.Equal(frames[2], frames[3]);
+            Assert.NotEqual(frames[3], frames[4]);
+            Assert.Contains("Crc error, resending...\n", output);
+            Assert.EndsWith("Successfull update\nReceiver restarted\n\n", output);
+        }
+
+        [Fact]
+        public void SilentDeviceEndsTheUploadWithAMessage()
+        {
+            var (output, message) = UploadToPeer(peer => peer.Read(2));
+            Assert.StartsWith("No answer from the hardware", message);
+        }
+
+        /// <summary>
+        /// Uploads a 32-byte file to a test peer that answers as <paramref name="answer"/> does, waiting a second
+        /// for each reply; gives the window's text and the message box's, and checks that the port is closed.
+        /// </summary>
+        static (string, string) UploadToPeer(Action<Pty> answer)
         {
             var link = Path.Combine(Path.GetTempPath(), "peer-" + Guid.NewGuid().ToString("N"));
-            var frames = new List<byte[]>();
+            string message = null;
             using (var peer = new Pty(link))
             using (var form = Forms.NewForm())
             {
-                var answering = new Thread(() =>
-                {
-                    frames.Add(peer.Read(2)); peer.Write(0x90, 0x6F, 50);
-                    frames.Add(peer.Read(7)); peer.Write(0x91, 0x6E);
-                    frames.Add(peer.Read(19)); peer.Write(0x22, 0xDD);
-                    frames.Add(peer.Read(19)); peer.Write(0x21, 0xDE);
-                    frames.Add(peer.Read(19)); peer.Write(0x21, 0xDE);
-                    frames.Add(peer.Read(2)); peer.Write(0x91, 0x6E);
-                }) { IsBackground = true };
+                var answering = new Thread(() => answer(peer)) { IsBackground = true };
                 form.Show();
                 StartAndFirmwareTests.Select(form, StartAndFirmwareTests.Firmware(".MicroRx", 32));
                 var port = Forms.Get<SerialPort>(form, "serialPort1");
                 port.PortName = link;
+                port.ReadTimeout = 1000;
                 port.Open();
                 answering.Start();
 
-                Forms.Raise(form, "uploadFirmwareBtn_Click");
+                using (Forms.Answer(form, shown => { message = Forms.Get<string>(shown, "msgbox_text"); shown.Close(); }))
+                    Forms.Raise(form, "uploadFirmwareBtn_Click");
 
                 Assert.True(answering.Join(5000));
-                Assert.Equal(frames[2], frames[3]);
-                Assert.NotEqual(frames[3], frames[4]);
-                var output = Forms.Get<RichTextBox>(form, "SerialOutBox").Text;
-                Assert.Contains("Crc error, resending...\n", output);
-                Assert.EndsWith("Successfull update\nReceiver restarted\n\n", output);
+                Assert.False(port.IsOpen);
+                return (Forms.Get<RichTextBox>(form, "SerialOutBox").Text, message);
             }
         }
 
