@@ -343,7 +343,8 @@ namespace DragonLinkFirmwareUpdate
         /// <summary>
         /// Runs the whole upload synchronously: handshake, size announcement, 16-byte blocks, then
         /// reboot. Each step sends a frame and blocks until its reply is buffered (waitForReply). In
-        /// the first three steps any reply other than the expected one resends the same frame.
+        /// the first three steps any other valid reply resends the same frame, and a reply that
+        /// fails VerifyCrc ends the upload.
         /// </summary>
         private void uploadFirmware()
         {
@@ -449,6 +450,7 @@ namespace DragonLinkFirmwareUpdate
                 {
                     SerialOutBox.Text += "An error in CRC was detected, please restart the update\n";
                     MessageBox.Show("An error in CRC was detected,\nplease restart the update");
+                    return;
                 }
             }
 
@@ -516,6 +518,7 @@ namespace DragonLinkFirmwareUpdate
                 {
                     SerialOutBox.Text += "An error in CRC was detected, please restart the update\n";
                     MessageBox.Show("An error in CRC was detected,\nplease restart the update");
+                    return;
                 }
 
 
@@ -589,6 +592,7 @@ namespace DragonLinkFirmwareUpdate
                     {
                         SerialOutBox.Text += "An error in CRC was detected, please restart the update\n";
                         MessageBox.Show("An error in CRC was detected,\nplease restart the update");
+                        return;
                     }
 
                     // The percentage uses n, the start of the current block, while the label shows
@@ -690,13 +694,14 @@ namespace DragonLinkFirmwareUpdate
             //Remove best parts to detect what hardware firmware is for
             var index = fName.LastIndexOf(".");
             // Keeps the text from the last '.' onward. The comparisons below are case-sensitive,
-            // and any other extension, including .OSD, leaves firmwareSelected at 0.
+            // and any other extension, including .OSD, leaves firmwareSelected at 0 and the label
+            // at its initial "_".
             string s = fName.Remove(0, (index));
             
             infoLbl.Text = "File selected: " + fName;
             if (s == ".MicroRx"){lblFirmwareVersion.Text = "MicroRx firmware selected"; firmwareSelected = 1;}
             else if (s == ".V3Tx") { lblFirmwareVersion.Text = "V3Tx firmware selected"; firmwareSelected = 2; }
-            else { firmwareSelected = 0; } 
+            else { lblFirmwareVersion.Text = "_"; firmwareSelected = 0; } 
 
 
             // The file is loaded whatever its extension; the upload checks only
