@@ -105,7 +105,7 @@ namespace DragonLinkFirmwareUpdate.Tests
         [Fact]
         public void SilentDeviceEndsTheUploadWithAMessage()
         {
-            var (output, message) = UploadToPeer(peer => peer.Read(2));
+            var (_, message) = UploadToPeer(peer => peer.Read(2));
             Assert.StartsWith("No answer from the hardware", message);
         }
 
@@ -129,7 +129,7 @@ namespace DragonLinkFirmwareUpdate.Tests
                 port.Open();
                 answering.Start();
 
-                using (Forms.Answer(form, shown => { message = Forms.Get<string>(shown, "msgbox_text"); shown.Close(); }))
+                using (Forms.AnswerMessage(form, text => message = text))
                     Forms.Raise(form, "uploadFirmwareBtn_Click");
 
                 Assert.True(answering.Join(5000));

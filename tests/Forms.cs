@@ -45,6 +45,11 @@ namespace DragonLinkFirmwareUpdate.Tests
             return timer;
         }
 
+        /// <summary>Once a message box is open, hands its text to <paramref name="read"/> and closes it.</summary>
+        public static Timer AnswerMessage(Form owner, Action<string> read) =>
+            // Mono's MessageBox form keeps its text in msgbox_text.
+            Answer(owner, shown => { read(Get<string>(shown, "msgbox_text")); shown.Close(); });
+
         public static T Find<T>(Control parent, Func<T, bool> match) where T : Control =>
             parent.Controls.Cast<Control>()
                 .Select(c => c as T != null && match((T)c) ? (T)c : Find(c, match))

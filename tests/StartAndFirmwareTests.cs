@@ -46,8 +46,7 @@ namespace DragonLinkFirmwareUpdate.Tests
                 var output = Forms.Get<RichTextBox>(form, "SerialOutBox");
                 var before = output.Text;
                 string message = null;
-                // Mono's MessageBox form keeps its text in msgbox_text.
-                Forms.Answer(form, shown => { message = Forms.Get<string>(shown, "msgbox_text"); shown.Close(); });
+                Forms.AnswerMessage(form, text => message = text);
 
                 Forms.Raise(form, "uploadFirmwareBtn_Click");
 
