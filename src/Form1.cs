@@ -607,9 +607,9 @@ namespace DragonLinkFirmwareUpdate
                 }
             }
             //Send Reboot
-            byteArray[0] = 0x82;   //Reboot
-            // 0x82 is USB_TRANSFER_REBOOT and 0x7D is its complement. This frame is sent once; its
-            // reply is reported but the frame is never resent.
+            byteArray[0] = USB_TRANSFER_REBOOT;   //Reboot
+            // 0x7D is the complement of USB_TRANSFER_REBOOT. This frame is sent once; its reply is
+            // reported but the frame is never resent.
             byteArray[1] = 0x7D;
             serialPort1.Write(byteArray, 0, 2); //2 bytes
 
