@@ -134,7 +134,7 @@ namespace DragonLinkFirmwareUpdate
         /// </summary>
         private void autoConnect()
         {
-            string[] ports = SerialPort.GetPortNames();
+            ports = SerialPort.GetPortNames();
             portNumbers = 0;
             portToCheck = 0;
 
@@ -142,8 +142,6 @@ namespace DragonLinkFirmwareUpdate
             {
                 portNumbers++;
             }
-
-            this.ports = ports;
 
             try
             {
@@ -358,7 +356,7 @@ namespace DragonLinkFirmwareUpdate
             //1. Flush whatever the hardware has sent so far
             while (serialPort1.BytesToRead > 0)
             {
-               byte TempByte = (byte)serialPort1.ReadByte();
+               serialPort1.ReadByte();
             }
 
             // Repeats the handshake until byte 2 of a valid reply is a known hardware ID. A wrong
@@ -598,7 +596,7 @@ namespace DragonLinkFirmwareUpdate
                     // The percentage uses n, the start of the current block, while the label shows
                     // n + 16, at most the file's size. For example, n = 128000 of 256000 gives 50.
                     // The check lets the bar value only increase.
-                    int tempInt = Convert.ToInt32((((double)n / (double)firmwareStore.Length) * 100));
+                    int tempInt = Convert.ToInt32((((double)n / firmwareStore.Length) * 100));
                     lblRestarted.Text = "Transfered: " + Convert.ToString(Math.Min(n + 16, firmwareStore.Length)) + " / " + Convert.ToString(firmwareStore.Length);
                     if (progressBar.Value < tempInt)
                     {
