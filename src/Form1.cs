@@ -453,17 +453,17 @@ namespace DragonLinkFirmwareUpdate
             }
 
             ack = false;
-            UInt32 tempFirmwareSize = (uint)firmwareStore.Length;
+            UInt32 firmwareSize = (uint)firmwareStore.Length;
             while (ack == false)
             {
                 // Size frame: the little-endian 32-bit length goes in bytes 2 to 5, with their XOR
                 // in byte 6. For 256000 (0x0003E800) that is 00 E8 03 00 with check byte EB.
                 byteArray[0] = USB_TRANSFER_FIRMWARE;   //Firmware
                 byteArray[1] = 0xEF; //SOME USED VALUE
-                byteArray[2] = (byte)(tempFirmwareSize % 256);
-                byteArray[3] = (byte)((tempFirmwareSize >> 8) % 256);
-                byteArray[4] = (byte)((tempFirmwareSize >> 16) % 256);
-                byteArray[5] = (byte)((tempFirmwareSize >> 24) % 256);
+                byteArray[2] = (byte)(firmwareSize % 256);
+                byteArray[3] = (byte)((firmwareSize >> 8) % 256);
+                byteArray[4] = (byte)((firmwareSize >> 16) % 256);
+                byteArray[5] = (byte)((firmwareSize >> 24) % 256);
                 byteArray[6] = (byte)(byteArray[2] ^ byteArray[3] ^ byteArray[4] ^ byteArray[5]);
 
                 SerialOutBox.Text += "Firmware update request sent\n";
@@ -596,11 +596,11 @@ namespace DragonLinkFirmwareUpdate
                     // The percentage uses n, the start of the current block, while the label shows
                     // n + 16, at most the file's size. For example, n = 128000 of 256000 gives 50.
                     // The check lets the bar value only increase.
-                    int tempInt = Convert.ToInt32((((double)n / firmwareStore.Length) * 100));
+                    int percent = Convert.ToInt32((((double)n / firmwareStore.Length) * 100));
                     lblRestarted.Text = "Transfered: " + Convert.ToString(Math.Min(n + 16, firmwareStore.Length)) + " / " + Convert.ToString(firmwareStore.Length);
-                    if (progressBar.Value < tempInt)
+                    if (progressBar.Value < percent)
                     {
-                        progressBar.Value = tempInt;
+                        progressBar.Value = percent;
                     }
                 }
             }
